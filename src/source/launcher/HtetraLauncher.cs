@@ -48,7 +48,7 @@ internal class HtetraLauncher {
 				bool userProfile=File.Exists(Path.Combine(client,"launcher-login.json"));
 				using(WebLoginSession session=userProfile?WebLogin.Prompt(client):null){
 				if(userProfile&&session==null)return 0;
-				string package=Path.GetFullPath(Path.Combine(client,"..\\.."));
+				string package=Path.GetFullPath(Path.Combine(client,"../.."));
 				string bootstrapPath=Path.Combine(client,"bootstrap.txt");
 				if(args.Length!=0){
 					if(args.Length!=2||args[0]!="--profile")throw new Exception("Usage: h-tetra.exe --profile account.bootstrap");
@@ -63,7 +63,7 @@ internal class HtetraLauncher {
 					else if(!bootstrap.StartsWith("metp://127.0.0.1:15000/"))throw new Exception("Remote access requires client-connection.json.");
 					if(gateway==null&&!Ready()){
 						if(Listening(15000)||Listening(15001))throw new Exception("Only part of the local server is listening. Check ports 15000 and 15001.");
-						string serverScript=Path.Combine(package,"tools\\run_local_server.py");
+						string serverScript=Path.Combine(package,"tools/run_local_server.py");
 						using(Process server=Process.Start(new ProcessStartInfo(Python(),"-u \""+serverScript+"\"") {
 							UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=Path.Combine(package,"server")})){
 							for(int i=0;i<200&&!Ready()&&!server.HasExited;i++)Thread.Sleep(100);
