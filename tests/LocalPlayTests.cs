@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -24,18 +23,16 @@ public class LocalPlayTests {
 		ProcessStartInfo start=new ProcessStartInfo("mono","h-tetra.exe"){UseShellExecute=false,WorkingDirectory=client,
 			RedirectStandardInput=true,RedirectStandardOutput=true};
 		start.EnvironmentVariables.Remove("DISPLAY");start.EnvironmentVariables["HTETRIS_PYTHON"]=Python();
-		StringBuilder output=new StringBuilder();
+		string log=Path.Combine(server,"data","local-server.log");
 		try{
 			using(Process launcher=Process.Start(start)){
-				launcher.OutputDataReceived+=delegate(object sender,DataReceivedEventArgs line){lock(output)output.AppendLine(line.Data);};
-				launcher.BeginOutputReadLine();launcher.StandardInput.Close();
+				launcher.StandardInput.Close();
 				Assert.True(launcher.WaitForExit(60000));
 				Assert.Equal(0,launcher.ExitCode);
 			}
-			lock(output)Assert.Contains("game: welcome player",output.ToString());
+			Assert.Contains("game: welcome player",File.ReadAllText(log));
 			Assert.True(File.Exists(Path.Combine(client,"controls.runtime.bin")));
 		}finally{
-			string log=Path.Combine(server,"data","local-server.log");
 			if(File.Exists(log))Process.GetProcessById(int.Parse(Regex.Match(File.ReadAllText(log),"process (\\d+)").Groups[1].Value)).Kill();
 		}
 	}
