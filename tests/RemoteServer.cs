@@ -3,12 +3,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
-// Runs the remote server stand-in for a client folder of its own while a test class uses it.
+// Runs the remote server stand-in, with its login site and the account tester, for a client folder of its own
+// while a test class uses it.
 public sealed class RemoteServer:IDisposable{
 	public readonly string Client=LauncherTests.Folder();
 	private readonly Process process;
 	public RemoteServer(){
-		process=Process.Start(new ProcessStartInfo(LocalPlayTests.Python(),"\""+LocalPlayTests.Stub("remote_server.py")+"\" \""+Client+"\"")
+		process=Process.Start(new ProcessStartInfo(LocalPlayTests.Python(),"\""+LocalPlayTests.Stub("remote_server.py")+"\" \""+Client+"\" tester:tetris1234")
 			{UseShellExecute=false,RedirectStandardOutput=true});
 		for(int i=0;i<100&&!System.IO.File.Exists(File("client-connection.json"));i++)Thread.Sleep(100);
 	}
