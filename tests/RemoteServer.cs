@@ -9,7 +9,7 @@ public sealed class RemoteServer:IDisposable{
 	public readonly string Client=LauncherTests.Folder();
 	private readonly Process process;
 	public RemoteServer(){
-		process=Process.Start(new ProcessStartInfo(LocalPlayTests.Python(),"\""+LocalPlayTests.Stub("remote_server.py")+"\" \""+Client+"\" tester:tetris1234")
+		process=Process.Start(new ProcessStartInfo("python3","\""+LocalPlayTests.Stub("remote_server.py")+"\" \""+Client+"\" tester:tetris1234")
 			{UseShellExecute=false,RedirectStandardOutput=true});
 		for(int i=0;i<100&&!System.IO.File.Exists(File("client-connection.json"));i++)Thread.Sleep(100);
 	}
