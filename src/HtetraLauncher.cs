@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -112,14 +111,13 @@ internal sealed class RemoteGateway:IDisposable{
 	}
 	internal static bool ValidServerHost(string value){
 		IPAddress address;
-		if(IPAddress.TryParse(value,out address))return address.AddressFamily==System.Net.Sockets.AddressFamily.InterNetwork;
+		if(IPAddress.TryParse(value,out address))return address.AddressFamily==AddressFamily.InterNetwork;
 		return value.Length<=253&&Uri.CheckHostName(value)==UriHostNameType.Dns&&
 			System.Text.RegularExpressions.Regex.IsMatch(value,"\\A[A-Za-z0-9](?:[A-Za-z0-9.-]*[A-Za-z0-9])?\\z");
 	}
 	private static Dictionary<string,object> Configuration(string configPath){
 		if(new FileInfo(configPath).Length>8192)throw new Exception("Connection settings are too large.");
-		JavaScriptSerializer serializer=new JavaScriptSerializer();
-		return serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(configPath));
+		return new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(configPath));
 	}
 	public RemoteGateway(string bootstrap,string configPath):this(bootstrap,Configuration(configPath)){}
 	public RemoteGateway(string bootstrap,Dictionary<string,object> config){
@@ -154,13 +152,12 @@ internal sealed class RemoteGateway:IDisposable{
 		while(index<bytes.Length-2){
 			int colon=Array.IndexOf(bytes,(byte)':',index);
 			int equals=colon<0?-1:Array.IndexOf(bytes,(byte)'=',colon+1);
-			int length;string text;
+			int length;
 			if(equals<0||!int.TryParse(Encoding.ASCII.GetString(bytes,colon+1,equals-colon-1),out length)||
 				length<0||length>8192||equals+1+length>bytes.Length-2)
 				throw new Exception("Invalid bootstrap field length.");
 			string key=Encoding.ASCII.GetString(bytes,index,colon-index);
-			text=Encoding.GetEncoding(949).GetString(bytes,equals+1,length);
-			values.Add(key,text);index=equals+1+length;
+			values.Add(key,Encoding.GetEncoding(949).GetString(bytes,equals+1,length));index=equals+1+length;
 			if(index<bytes.Length-2){
 				if(bytes[index++]!='&')throw new Exception("Invalid bootstrap separator.");
 			}
@@ -187,9 +184,8 @@ internal sealed class RemoteGateway:IDisposable{
 			tunnel.Stream.ReadTimeout=10000;tunnel.Stream.WriteTimeout=10000;
 			tunnel.Stream.AuthenticateAsClient(host,null,System.Security.Authentication.SslProtocols.Tls12,false);
 			Dictionary<string,object> request=new Dictionary<string,object>{{"version",1},{"service",service},{"member",member},
-				{"ticket",ticket},{"launch",launch},{"port",((IPEndPoint)game.LocalEndpoint).Port}};
-			JavaScriptSerializer json=new JavaScriptSerializer();
-			byte[] payload=Encoding.UTF8.GetBytes(json.Serialize(request));
+				{"ticket",ticket},{"launch",launch},{"port",GamePort}};
+			byte[] payload=Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(request));
 			byte[] length=BitConverter.GetBytes(IPAddress.HostToNetworkOrder(payload.Length));
 			tunnel.Stream.Write(length,0,4);tunnel.Stream.Write(payload,0,payload.Length);tunnel.Stream.Flush();
 			if(tunnel.Stream.ReadByte()!=0)throw new IOException("Server rejected this account's connection file.");
@@ -274,8 +270,8 @@ internal static class ClientControls {
 	}
 	public static byte[] Compile(string json){
 		if(json.Length>16384)throw Invalid("File is too large.");
-		JavaScriptSerializer serializer=new JavaScriptSerializer();Dictionary<string,object> root;
-		try{root=serializer.Deserialize<Dictionary<string,object>>(json);}catch(Exception)
+		Dictionary<string,object> root;
+		try{root=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(json);}catch(Exception)
 			{throw Invalid("Invalid JSON syntax.");}
 		if(root==null)throw Invalid("Expected an object.");
 		Known(root,"version","enabled","das_ms","arr_ms","soft_drop_arr_ms","keys");
