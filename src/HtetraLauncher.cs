@@ -44,9 +44,9 @@ internal class HtetraLauncher {
 				}
 				if(!File.Exists(Path.Combine(client,"Tet4.exe")))throw new Exception("Tet4.exe가 없습니다. 배포 ZIP을 모두 같은 폴더에 풀어 주세요.");
 				ClientControls.Prepare(client);
-				bool userProfile=File.Exists(Path.Combine(client,"launcher-login.json"));
-				using(WebLoginSession session=userProfile?WebLogin.Prompt(client):null){
-				if(userProfile&&session==null)return 0;
+				bool webLogin=File.Exists(Path.Combine(client,"launcher-login.json"));
+				using(WebLoginSession session=webLogin?WebLogin.Prompt(client):null){
+				if(webLogin&&session==null)return 0;
 				string package=Path.GetFullPath(Path.Combine(client,"../.."));
 				string bootstrapPath=Path.Combine(client,"bootstrap.txt");
 				if(args.Length!=0){
